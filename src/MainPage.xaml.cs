@@ -7,9 +7,9 @@ using Windows.Storage;
 using Windows.Storage.FileProperties;
 using Windows.Storage.Pickers;
 using Windows.UI.Popups;
-using Windows.UI.Xaml;
-using Windows.UI.Xaml.Controls;
-using Windows.UI.Xaml.Navigation;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Navigation;
 using Microsoft.WindowsAzure.MobileServices;
 using Windows.Storage.Streams;
 using Microsoft.WindowsAzure.Storage.Table;
@@ -21,7 +21,7 @@ using Microsoft.WindowsAzure.Storage.Auth;
 using Windows.Graphics.Imaging;
 using Windows.Media.Transcoding;
 using Windows.Media.Core;
-using Windows.UI.Xaml.Media.Imaging;
+using Microsoft.UI.Xaml.Media.Imaging;
 using Windows.Media.MediaProperties;
 
 // The Blank Page item template is documented at http://go.microsoft.com/fwlink/?LinkId=234238
@@ -65,6 +65,7 @@ namespace mykleinanzeigeapp
             while (credential == null)
             {
                 string message = null;
+                credential = vault.RetrieveAll().FirstOrDefault(c => c.Resource == provider);
                 if (credential != null)
                 {
                     // Create a user from the stored credentials.
@@ -120,7 +121,7 @@ namespace mykleinanzeigeapp
                     // The success message depends on `user` being set by the branch above.
                     message = String.Format("You are now logged in - {0}", user.UserId);
                 }
-                var dialog = new MessageDialog(message);
+                var dialog = App.AnFensterBinden(new MessageDialog(message));
                 dialog.Commands.Add(new UICommand("OK"));
                 await dialog.ShowAsync();
             }
@@ -161,7 +162,7 @@ namespace mykleinanzeigeapp
             // Container and resource names are set before the insert so the service record refers
             // to the blob that is uploaded afterwards.
             if (media != null) {
-               anzeige.ContainerName = "anzeigeImages";
+               anzeige.ContainerName = "anzeigeimages";
                anzeige.ResourceName = media.Name;
             }
 
@@ -177,7 +178,7 @@ namespace mykleinanzeigeapp
                 var imageUri = new Uri(anzeige.ImageUri);
                 var container = new CloudBlobContainer(new Uri(string.Format("https://{0}/{1}", imageUri.Host, anzeige.ContainerName)), credentials);
 
-                using (var fileStream = await media.OpenSequentialReadAsync())
+                using (var fileStream = await media.OpenStreamForReadAsync())
                 {
                     var blob = container.GetBlockBlobReference(anzeige.ResourceName);
                     await blob.UploadFromStreamAsync(fileStream);
@@ -199,7 +200,7 @@ namespace mykleinanzeigeapp
             }
             catch (MobileServiceInvalidOperationException e)
             {
-                await new MessageDialog(e.Message, "Error loading items").ShowAsync();
+                await App.AnFensterBinden(new MessageDialog(e.Message, "Error loading items")).ShowAsync();
                 return;
             }
             // ItemsSource is replaced only after a successful load. On error the grid keeps its
@@ -379,7 +380,7 @@ namespace mykleinanzeigeapp
             }
             catch (MobileServiceInvalidOperationException e)
             {
-                await new MessageDialog(e.Message, "Error loading items").ShowAsync();
+                await App.AnFensterBinden(new MessageDialog(e.Message, "Error loading items")).ShowAsync();
             }
             AnzeigenGrid.ItemsSource = anzeigen;
         }
@@ -427,7 +428,7 @@ namespace mykleinanzeigeapp
                 var container = new CloudBlobContainer(new Uri(string.Format("https://{0}/{1}", imageUri.Host, anzeige.ContainerName)), credentials);
 
 
-                using (var fileStream = await media.OpenSequentialReadAsync())
+                using (var fileStream = await media.OpenStreamForReadAsync())
                 {
                     CloudBlockBlob blob = container.GetBlockBlobReference(anzeige.ResourceName);
                     await blob.UploadFromStreamAsync(fileStream);
