@@ -49,7 +49,7 @@ app.MapPost("/login/{provider}", async (string provider, HttpRequest request) =>
         tokens[token] = userId;
         Speichern("tokens", tokens);
     }
-    return Results.Json(new { UserId = userId, MobileServiceAuthenticationToken = token });
+    return Results.Json(new { UserId = userId, MobileServiceAuthenticationToken = token }, JsonSerializerOptions.Default);
 });
 
 // Each query-string pair "Property=contains:text" or "Property=eq:value" is one condition; $top limits.
