@@ -17,7 +17,6 @@ namespace mykleinanzeigeapp
         public App()
         {
             this.InitializeComponent();
-            UnhandledException += (s, e) => Console.WriteLine("UNHANDLED " + e.Exception);
         }
 
         // A MessageDialog shows only once it is tied to the window.

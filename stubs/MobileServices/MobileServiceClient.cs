@@ -33,6 +33,8 @@ namespace Microsoft.WindowsAzure.MobileServices
         // setting MOBILE_SERVICE_ACCOUNT names, and refuses when none is set.
         public async Task<MobileServiceUser> LoginAsync(string provider)
         {
+            // A sign-in carries no earlier user's token.
+            CurrentUser = null;
             string antwort = await SendAsync(HttpMethod.Post, "login/" + provider,
                 Environment.GetEnvironmentVariable("MOBILE_SERVICE_ACCOUNT") ?? "");
             CurrentUser = JsonSerializer.Deserialize<MobileServiceUser>(antwort);
