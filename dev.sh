@@ -24,6 +24,7 @@ cat /etc/ssl/certs/ca-certificates.crt "$state/cert.pem" > "$state/ca.pem"
 export SSL_CERT_FILE=$state/ca.pem AZURITE_ACCOUNTS=$(cat "$state/account")
 export MOBILE_SERVICE_URL=http://127.0.0.1:5080/
 
+[ -d node_modules ] || npm ci --no-audit --no-fund
 dotnet build tests -v q -nologo
 
 pids=()
@@ -32,7 +33,7 @@ trap stop EXIT
 node_modules/.bin/azurite-blob --blobHost 127.0.0.1 --blobPort 443 --cert "$state/cert.pem" --key "$state/key.pem" \
     --location "$data/blobs" --skipApiVersionCheck --loose --silent &
 pids+=($!)
-dotnet stubs/MobileService/bin/Debug/net10.0/MobileService.dll --urls "$MOBILE_SERVICE_URL" --DataDir "$data" \
+dotnet stubs/MobileService/bin/Debug/net10.0/MobileService.dll --urls "$MOBILE_SERVICE_URL" --DataDir "$data" --Logging:LogLevel:Default=Warning \
     --Storage "DefaultEndpointsProtocol=https;AccountName=devstoreaccount1;AccountKey=${AZURITE_ACCOUNTS#*:};EndpointSuffix=localhost" &
 pids+=($!)
 until curl -so /dev/null "$MOBILE_SERVICE_URL" && curl -so /dev/null --cacert "$state/cert.pem" "https://$blobhost/"; do sleep 0.5; done
