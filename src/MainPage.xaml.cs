@@ -284,6 +284,7 @@ namespace mykleinanzeigeapp
             // The Id goes into the hidden AnzeigeNeuID field. Its value decides update versus
             // create on submit and is used again for delete.
             AnzeigeNeuID.Text = item.Id;
+            media = null;
             if (item.Titel != null)
                 AnzeigeNeuTitel.Text = item.Titel;
             if (item.Bild != null)
@@ -415,9 +416,9 @@ namespace mykleinanzeigeapp
 
             await anzeigeTable.UpdateAsync(anzeige);
 
-            // As with insert, the upload runs only when the record carries a SAS string, and it
-            // reads from `media`.
-            if (!string.IsNullOrEmpty(anzeige.SasQueryString))
+            // As with insert, the upload runs only when the record carries a SAS string. A loaded ad
+            // keeps its SAS string, so the upload also needs a newly chosen file in `media`.
+            if (!string.IsNullOrEmpty(anzeige.SasQueryString) && media != null)
             {
 
                 #region " CODE TO UPLOAD A FILE "
@@ -492,8 +493,10 @@ namespace mykleinanzeigeapp
 
         private void AddAnzeige_Click(object sender, RoutedEventArgs e)
         {
-            // Resets the form to "new ad" mode: the marker Id, empty fields and no delete button.
+            // Resets the form to "new ad" mode: the marker Id, empty fields, no chosen file and no
+            // delete button.
             AnzeigeNeuID.Text = "-1";
+            media = null;
             AnzeigeNeuButton.Content = "Anzeige aufgeben";
             AnzeigeNeuTitel.Text = "";
             AnzeigeNeuBild.Text = "";
@@ -513,10 +516,14 @@ namespace mykleinanzeigeapp
         {
 
             var captureUI = new CameraCaptureUI();
-            // The captured file is held in `media` until the next insert or update uploads it.
-            media = await captureUI.CaptureFileAsync(CameraCaptureUIMode.Photo);
-            
-            AnzeigeNeuBild.Text = "Foto bzw. Video aufgenommen";
+            // The captured file is held in `media` until the next insert or update uploads it. A
+            // cancelled capture returns null and keeps the earlier choice and the field.
+            StorageFile foto = await captureUI.CaptureFileAsync(CameraCaptureUIMode.Photo);
+            if (foto != null)
+            {
+                media = foto;
+                AnzeigeNeuBild.Text = "Foto bzw. Video aufgenommen";
+            }
 
 
         }
@@ -530,9 +537,9 @@ namespace mykleinanzeigeapp
             openPicker.FileTypeFilter.Add(".jpeg");
             openPicker.FileTypeFilter.Add(".png");
 
-            // PickSingleFileAsync returns null when the picker is cancelled, and the check below
-            // then leaves the field untouched.
-            media = await openPicker.PickSingleFileAsync();
+            // PickSingleFileAsync returns null when the picker is cancelled; the earlier choice then
+            // stays, and the field shows it.
+            media = await openPicker.PickSingleFileAsync() ?? media;
 
             if (media != null)
             {

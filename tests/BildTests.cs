@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Xunit;
 
@@ -22,6 +23,18 @@ public class BildTests : SeitenTest
         var anzeige = (await Tabelle()).Single(a => a.Titel == "Foto " + k);
         byte[] bild = await new HttpClient().GetByteArrayAsync(anzeige.ImageUri);
         Assert.Equal("PNG", Encoding.ASCII.GetString(bild, 1, 3));
+
+        // A new ad without a photo gets none, and editing the photo ad without one keeps its image.
+        await Klick("AddAnzeige");
+        await Eingeben("AnzeigeNeuTitel", "Ohne " + k);
+        await Klick("AnzeigeNeuButton");
+        await Warten(() => Grid().Any(a => a.Titel == "Ohne " + k));
+        Assert.Null((await Tabelle()).Single(a => a.Titel == "Ohne " + k).ResourceName);
+        await AnzeigeKlicken(anzeige.Id);
+        await Eingeben("AnzeigeNeuPreis", "5");
+        await Klick("AnzeigeNeuButton");
+        await Warten(() => !Element<Popup>("StandardPopup").IsOpen);
+        Assert.Contains(await Tabelle(), a => a.Id == anzeige.Id && a.Preis == "5" && a.ImageUri == anzeige.ImageUri);
 
         await Anmelden("anna");
         await AnzeigeKlicken(anzeige.Id);
