@@ -543,7 +543,7 @@ namespace mykleinanzeigeapp
 
             if (media != null)
             {
-                AnzeigeNeuBild.Text = media.Path.ToString();
+                AnzeigeNeuBild.Text = media.Path;
 
             }
 
